@@ -291,7 +291,7 @@ public class KdfMigrationService
         finally { await tx.DisposeAsync(); }
     }
 
-    private static void ReKeyVault(string dbPath, string oldKey, string newKey)
+    internal static void ReKeyVault(string dbPath, string oldKey, string newKey)
     {
         var tempPath = dbPath + ".rekey";
         // A leftover temp file from an earlier attempt would otherwise block the ATTACH from

@@ -314,16 +314,20 @@ public class SyncService
     {
         Log.Info("Sync", "Sincronización iniciada");
         var resultado = new SyncResult();
-        var desde = usuario.UltimaSincronizacion;
+        var desde = _settingsService.Settings.UltimaSincronizacion;
+        var inicio = DateTime.UtcNow;
 
         try
         {
+            _http.DefaultRequestHeaders.Authorization =
+                new AuthenticationHeaderValue("Bearer", _settingsService.Settings.JwtToken);
+
             // Uploading comes first, so local edits reach the server before remote rows are
             // compared by FechaModificacion. If the upload is rejected, an HttpRequestException is
             // thrown and nothing is downloaded.
             var cambiosSubidos = await SubirCambiosAsync(usuario, desde);
             Log.Info("Sync", $"Subidos {cambiosSubidos} cambios locales al servidor");
-            resultado.CambiosSubidos = cambiosSubidos;
+            resultado.Subidas = cambiosSubidos;
 
             // Deduplication runs after the upload and before the download. Categories created
             // offline are already on the server, and name collisions are folded locally before
@@ -331,20 +335,23 @@ public class SyncService
             await DeduplicarCategoriasAsync(usuario);
             var cambiosDescargados = await DescargarCambiosAsync(usuario, enc);
             Log.Info("Sync", $"Descargados {cambiosDescargados} cambios del servidor");
-            resultado.CambiosDescargados = cambiosDescargados;
+            resultado.Descargadas = cambiosDescargados;
 
-            resultado.Exito = true;
+            resultado.Exitoso = true;
+            // The start time is recorded, so a row changed while this sync ran goes up next time.
+            _settingsService.Settings.UltimaSincronizacion = inicio;
+            _settingsService.Guardar();
             SyncCompletado?.Invoke(resultado);
         }
         catch (HttpRequestException ex)
         {
             Log.Error("Sync", $"Error HTTP en sincronización: {ex.Message}");
-            resultado.Error = $"Error de red: {ex.Message}";
+            resultado.Mensaje = $"Error de red: {ex.Message}";
         }
         catch (Exception ex)
         {
             Log.Error("Sync", $"Error inesperado en sincronización: {ex.Message}");
-            resultado.Error = $"Error inesperado: {ex.Message}";
+            resultado.Mensaje = $"Error inesperado: {ex.Message}";
         }
 
         return resultado;

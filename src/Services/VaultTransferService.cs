@@ -29,3 +29,39 @@ public class CsvMapeo
     public int Carpeta { get; set; } = -1;
     public int Favorito { get; set; } = -1;
 }
+
+/// <summary>
+/// Encrypted .vault file: the payload JSON under AES-256-GCM with a key from the export password.
+/// </summary>
+public class VaultFile
+{
+    public int Version { get; set; } = 1;
+    public DateTime FechaExportacion { get; set; }
+    public string Email { get; set; } = string.Empty;
+    public string Salt { get; set; } = string.Empty;
+    public string Nonce { get; set; } = string.Empty;
+    public string Tag { get; set; } = string.Empty;
+    public string Datos { get; set; } = string.Empty;
+}
+
+public class EntradaExport
+{
+    public Guid Id { get; set; }
+    public Guid? CategoriaId { get; set; }
+    public string Titulo { get; set; } = string.Empty;
+    public string Usuario { get; set; } = string.Empty;
+    public string Contrasena { get; set; } = string.Empty;
+    public string Url { get; set; } = string.Empty;
+    public string Notas { get; set; } = string.Empty;
+    public bool Favorito { get; set; }
+    public DateTime? FechaExpiracion { get; set; }
+    public DateTime FechaModificacion { get; set; }
+}
+
+public class CategoriaExport
+{
+    public Guid Id { get; set; }
+    public string Nombre { get; set; } = string.Empty;
+    public string? Color { get; set; }
+    public int Orden { get; set; }
+}
