@@ -33,6 +33,10 @@ public partial class App : Application
         // next is the one in force for later connections.
         using (new SqliteConnection("Data Source=:memory:")) { }
         raw.SetProvider(new SQLite3Provider_e_sqlcipher());
+        // A KDF migration cut short (crash, power loss) leaves its backup: bring the old vault back
+        // before anyone signs in with the old key.
+        if (KdfMigrationService.HayMigracionInterrumpida())
+            KdfMigrationService.RestaurarMigracionInterrumpida();
         var login = new LoginWindow();
         login.Show();
     }
