@@ -66,6 +66,12 @@ public partial class RecuperarContrasenaWindow : Window
             var entradasServidor = await App.Sync.DescargarEntradasParaRecuperacionAsync();
 
             // ── Paso 5: reencriptar entradas con la nueva clave ───────────
+            // Vault key of the new password (version 1, new salt). The old vault was keyed from the
+            // forgotten password and can never open again: a new one is made and filled below.
+            var masterNueva = await Task.Run(() => KdfService.DerivarMasterKey(nueva, null, nuevaSalt, 1));
+            VaultKeyService.SetDerivedKey(KdfService.DerivarDbKey(masterNueva));
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            if (File.Exists(DbPathService.CurrentPath)) File.Delete(DbPathService.CurrentPath);
             using var db = new AppDbContext();
             await db.Database.EnsureCreatedAsync();
 
