@@ -187,8 +187,32 @@ public partial class ExportViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void ImportarCsv()
+    private async Task ImportarCsvAsync()
     {
+        MensajeError = string.Empty;
+        MensajeExito = string.Empty;
+
+        var dlg = new OpenFileDialog
+        {
+            Title  = "Importar contraseñas desde CSV",
+            Filter = "Archivo CSV (*.csv)|*.csv"
+        };
+        if (dlg.ShowDialog() != true) return;
+
+        Procesando = true;
+        try
+        {
+            var (ok, msg, n) = await _exportService.ImportarCsvAsync(_usuario, dlg.FileName);
+            if (ok)
+            {
+                MensajeExito = "✔ " + msg;
+                if (n > 0) ImportacionCompletada?.Invoke();
+            }
+            else
+                MensajeError = "✖ " + msg;
+        }
+        catch (System.Exception ex) { MensajeError = "Error al importar: " + ex.Message; }
+        finally { Procesando = false; }
     }
 
     /// <summary>
