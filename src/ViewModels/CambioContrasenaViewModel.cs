@@ -1,0 +1,157 @@
+using System.Security.Cryptography;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using GestorContrasenas.WPF.Data;
+using GestorContrasenas.WPF.Models;
+using GestorContrasenas.WPF.Services;
+using Microsoft.EntityFrameworkCore;
+
+namespace GestorContrasenas.WPF.ViewModels;
+
+public partial class CambioContrasenaViewModel : ObservableObject
+{
+    private readonly Usuario _usuario;
+    private readonly EncriptacionService _encriptacion;
+
+    [ObservableProperty] private string mensajeError = string.Empty;
+    [ObservableProperty] private bool procesando;
+
+    // ── Eventos ──────────────────────────────────────
+    public event Action<string>? NuevoCodigoEmergencia;
+    public event Action? CambioCorrecto;
+
+    public CambioContrasenaViewModel(Usuario usuario, EncriptacionService encriptacion)
+    {
+        _usuario = usuario;
+        _encriptacion = encriptacion;
+    }
+
+    /// <param name="datos">{ actual, nueva, confirmar }</param>
+    [RelayCommand]
+    private async Task CambiarAsync(string[] datos)
+    {
+        if (Procesando) return;
+        MensajeError = string.Empty;
+        string actual = datos[0], nueva = datos[1], confirmar = datos[2];
+
+        if (string.IsNullOrWhiteSpace(actual) || string.IsNullOrWhiteSpace(nueva) ||
+            string.IsNullOrWhiteSpace(confirmar))
+        { MensajeError = "Rellena todos los campos."; return; }
+
+        Procesando = true;
+        var encNueva = new EncriptacionService();
+        byte[]? masterKey = null, dbKey = null;
+        try
+        {
+            if (!await Task.Run(() => EncriptacionService.VerificarContrasena(actual, _usuario.HashMaestra)))
+            { MensajeError = "La contraseña actual no es correcta."; return; }
+            if (nueva.Length < 8)
+            { MensajeError = "La nueva contraseña debe tener al menos 8 caracteres."; return; }
+            if (nueva != confirmar)
+            { MensajeError = "Las contraseñas no coinciden."; return; }
+
+            // Version-1 keys, as a recovered password: new salt, PBKDF2 data key, vault key from the
+            // v1 master key. The emergency code protects the new data key.
+            string salt = EncriptacionService.GenerarSalt();
+            string hash = string.Empty, codigo = string.Empty, blob = string.Empty, hashRec = string.Empty;
+            string saltRec = EncriptacionService.GenerarSalt();
+            await Task.Run(() =>
+            {
+                encNueva.InicializarClave(nueva, salt);
+                masterKey = KdfService.DerivarMasterKey(nueva, null, salt, 1);
+                dbKey = KdfService.DerivarDbKey(masterKey);
+                hash = EncriptacionService.HashContrasena(nueva);
+                codigo = EncriptacionService.GenerarCodigoEmergencia();
+                blob = encNueva.CifrarClaveParaRecuperacion(codigo, saltRec);
+                hashRec = EncriptacionService.HashContrasena(codigo.Replace("-", ""));
+            });
+
+            // ── Paso 1: servidor (si falla, no se cambia nada) ──
+            if (!await App.Sync.ActualizarContrasenaAsync(hash, salt, hashRec, blob, saltRec))
+            {
+                MensajeError = "No se pudo cambiar la contraseña en el servidor. Comprueba la conexión e inténtalo de nuevo.";
+                return;
+            }
+
+            // ── Paso 2: re-cifrar entradas (también las eliminadas) y actualizar el usuario ──
+            using (var db = new AppDbContext())
+            {
+                var ahora = DateTime.UtcNow;
+                // null when the value does not open with the current key.
+                string? Recifrar(string? cifrado, string? iv)
+                {
+                    if (string.IsNullOrEmpty(cifrado)) return cifrado;
+                    try { return encNueva.Cifrar(_encriptacion.DescifrarAuto(cifrado, iv)); }
+                    catch { return null; }
+                }
+
+                var entradas = await db.Entradas
+                    .Include(e => e.CamposPersonalizados)
+                    .Where(e => e.UsuarioId == _usuario.Id)
+                    .ToListAsync();
+                foreach (var e in entradas)
+                {
+                    // An unreadable entry is left intact, as KdfMigrationService does.
+                    var contrasena = Recifrar(e.ContrasenaCifrada, e.IV);
+                    if (contrasena == null) continue;
+                    e.ContrasenaCifrada = contrasena;
+                    e.UsuarioCifrado = Recifrar(e.UsuarioCifrado, e.IV) ?? e.UsuarioCifrado;
+                    e.UrlCifrada     = Recifrar(e.UrlCifrada, e.IV)     ?? e.UrlCifrada;
+                    e.NotasCifradas  = Recifrar(e.NotasCifradas, e.IV)  ?? e.NotasCifradas;
+                    foreach (var c in e.CamposPersonalizados)
+                    {
+                        var valor = Recifrar(c.ValorCifrado, c.IV);
+                        if (valor == null) continue;
+                        c.ValorCifrado = valor;
+                        c.IV = string.Empty;
+                        c.FechaModificacion = ahora;
+                    }
+                    e.IV = string.Empty;
+                    e.FechaModificacion = ahora;
+                }
+
+                var fila = await db.Usuarios.FirstAsync(u => u.Id == _usuario.Id);
+                foreach (var u in new[] { fila, _usuario })
+                {
+                    u.HashMaestra = hash;
+                    u.SaltMaestra = salt;
+                    u.KdfVersion = 1;
+                    u.KeyVerifier = null;
+                    u.FechaModificacion = ahora;
+                }
+                await db.SaveChangesAsync();
+            }
+
+            // ── Paso 3: re-key del vault y cambio de claves en memoria ──
+            var newHex = Convert.ToHexString(dbKey!).ToLowerInvariant();
+            await Task.Run(() => KdfMigrationService.ReKeyVault(
+                DbPathService.CurrentPath, VaultKeyService.CurrentKey, newHex));
+            VaultKeyService.SetDerivedKey(dbKey!);
+            // The v1 data key is the same PBKDF2 bytes as the v1 master key.
+            _encriptacion.InicializarClaveConBytes(masterKey!);
+
+            // ── Paso 4: caché de ajustes y segundo factor ──
+            var s = App.Settings.Settings;
+            s.EmailCache = _usuario.Email;
+            s.SaltMaestraCache = salt;
+            s.KdfVersionCache = 1;
+            s.KeyVerifierCache = null;
+            App.Settings.Guardar();
+            VaultKeyService.EliminarSegundoFactor(_usuario.Email);
+
+            // ── Paso 5: subir las entradas re-cifradas (si falla, irán en la próxima sincronización) ──
+            await App.Sync.SincronizarAsync(_usuario, _encriptacion);
+
+            NuevoCodigoEmergencia?.Invoke(codigo);
+            CambioCorrecto?.Invoke();
+        }
+        catch (Exception ex) { MensajeError = "Error inesperado: " + ex.Message; }
+        finally
+        {
+            encNueva.LimpiarClave();
+            if (masterKey != null) CryptographicOperations.ZeroMemory(masterKey);
+            if (dbKey != null) CryptographicOperations.ZeroMemory(dbKey);
+            Procesando = false;
+        }
+    }
+}
