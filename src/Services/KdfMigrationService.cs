@@ -66,6 +66,9 @@ public class KdfMigrationService
         try
         {
             // ── PASO 1: Backup ANTES de tocar cualquier cosa ──────────────────
+            // Closing the pooled connections checkpoints the WAL into the file, so the copy holds
+            // every committed row.
+            SqliteConnection.ClearAllPools();
             File.Copy(dbPath, backupPath, overwrite: true);
             if (File.Exists(metaPath))
                 File.Copy(metaPath, metaBackup, overwrite: true);

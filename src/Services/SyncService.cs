@@ -482,9 +482,9 @@ public class SyncService
 
         // Ordering by FechaCreacion before grouping makes First() in each group the oldest
         // category, which is the one kept. The key is the name trimmed and lowercased, so "Casa"
-        // and " casa " fall into the same group.
+        // and " casa " fall into the same group. Deleted categories take no part.
         var porNombre = (await db.Categorias
-            .Where(c => c.UsuarioId == usuario.Id)
+            .Where(c => c.UsuarioId == usuario.Id && c.EliminadoEn == null)
             .OrderBy(c => c.FechaCreacion)
             .ToListAsync())
             .GroupBy(c => c.Nombre.Trim().ToLower());
@@ -527,44 +527,43 @@ public class SyncService
         using var db = new AppDbContext();
         int cambios = 0;
 
+        // Remote category Id -> local category kept in its place (same name).
+        var mapa = new Dictionary<Guid, Guid>();
         foreach (var dto in resp.Categorias)
         {
             var local = await db.Categorias.FindAsync(dto.Id);
             if (local == null)
             {
                 // Verificar si ya existe una categoría con el mismo nombre para evitar duplicados
-                var porNombre = await db.Categorias
-                    .FirstOrDefaultAsync(c => c.UsuarioId == usuario.Id && c.Nombre.ToLower() == dto.Nombre.ToLower());
+                // (only between live categories)
+                var porNombre = dto.EliminadoEn != null ? null : await db.Categorias
+                    .FirstOrDefaultAsync(c => c.UsuarioId == usuario.Id && c.EliminadoEn == null
+                        && c.Nombre.Trim().ToLower() == dto.Nombre.Trim().ToLower());
+                // The older one is kept, as in DeduplicarCategoriasAsync. The server keeps both, so
+                // a newer remote twin comes back on every download and its entries are mapped.
+                if (porNombre != null && porNombre.FechaCreacion <= dto.FechaModificacion)
+                {
+                    mapa[dto.Id] = porNombre.Id;
+                    continue;
+                }
                 if (porNombre != null)
                 {
                     // Fusionar: re-apuntar entradas de la categoría local al ID remoto y eliminar la local
                     var entradasLocales = await db.Entradas.Where(e => e.CategoriaId == porNombre.Id).ToListAsync();
                     foreach (var e in entradasLocales) e.CategoriaId = dto.Id;
                     db.Categorias.Remove(porNombre);
-                    // Saving here, before Add, matters when the remote Id equals an Id already
-                    // tracked by this context. Without the save, Add would conflict with the
-                    // instance still marked for removal.
-                    await db.SaveChangesAsync();  // guardar antes de Add para liberar la tracked instance
-                    db.Categorias.Add(new Categoria
-                    {
-                        Id = dto.Id, UsuarioId = usuario.Id,
-                        Nombre = dto.Nombre, Icono = dto.Icono, Color = dto.Color, Orden = dto.Orden,
-                        FechaModificacion = dto.FechaModificacion,
-                        FechaCreacion = dto.FechaModificacion,
-                        EliminadoEn = dto.EliminadoEn
-                    });
+                    mapa[porNombre.Id] = dto.Id;
                 }
-                else
+                db.Categorias.Add(new Categoria
                 {
-                    db.Categorias.Add(new Categoria
-                    {
-                        Id = dto.Id, UsuarioId = usuario.Id,
-                        Nombre = dto.Nombre, Icono = dto.Icono, Color = dto.Color, Orden = dto.Orden,
-                        FechaModificacion = dto.FechaModificacion,
-                        FechaCreacion = dto.FechaModificacion,
-                        EliminadoEn = dto.EliminadoEn
-                    });
-                }
+                    Id = dto.Id, UsuarioId = usuario.Id,
+                    Nombre = dto.Nombre, Icono = dto.Icono, Color = dto.Color, Orden = dto.Orden,
+                    FechaModificacion = dto.FechaModificacion,
+                    FechaCreacion = dto.FechaModificacion,
+                    EliminadoEn = dto.EliminadoEn
+                });
+                // Saved at once, so the name lookup of the next remote category sees this one.
+                await db.SaveChangesAsync();
                 cambios++;
             }
             else if (dto.FechaModificacion > local.FechaModificacion)
@@ -579,6 +578,7 @@ public class SyncService
 
         foreach (var dto in resp.Entradas)
         {
+            if (dto.CategoriaId is { } cat && mapa.TryGetValue(cat, out var conservada)) dto.CategoriaId = conservada;
             var local = await db.Entradas.FindAsync(dto.Id);
             // When a decryption service is given, an entry whose remote password cannot be
             // decrypted with the current key is skipped if it is new locally, or if the local copy
