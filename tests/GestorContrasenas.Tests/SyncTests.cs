@@ -1,0 +1,143 @@
+using System.Security.Cryptography;
+using GestorContrasenas.WPF.Data;
+using GestorContrasenas.WPF.Models;
+using GestorContrasenas.WPF.Services;
+using Microsoft.Data.Sqlite;
+using Xunit;
+
+namespace GestorContrasenas.Tests;
+
+/// <summary>SincronizarAsync between two devices (two SQLCipher vaults) of one account.</summary>
+[Collection("Servidor")]
+public class SyncTests(ServidorFixture fx)
+{
+    // The vault path and session key are process-wide, so each device switches them in before use.
+    private sealed record Dispositivo(string Vault, byte[] Clave, SyncService Sync, Usuario Usuario)
+    {
+        public void Activar()
+        {
+            SqliteConnection.ClearAllPools();
+            DbPathService.CurrentPath = Vault;
+            VaultKeyService.SetDerivedKey(Clave);
+        }
+
+        public void Guardar(params object[] filas)
+        {
+            Activar();
+            using var db = new AppDbContext();
+            db.AddRange(filas);
+            db.SaveChanges();
+        }
+
+        public void Editar(Guid entrada, string titulo)
+        {
+            Activar();
+            using var db = new AppDbContext();
+            var e = db.Entradas.Find(entrada)!;
+            e.Titulo = titulo;
+            e.FechaModificacion = DateTime.UtcNow;
+            db.SaveChanges();
+        }
+
+        public (List<Categoria> Categorias, List<Entrada> Entradas) Leer()
+        {
+            Activar();
+            using var db = new AppDbContext();
+            return (db.Categorias.ToList(), db.Entradas.OrderBy(e => e.Titulo).ToList());
+        }
+
+        public async Task<SyncResult> SincronizarAsync(EncriptacionService? enc = null)
+        {
+            Activar();
+            var r = await Sync.SincronizarAsync(Usuario, enc);
+            Assert.True(r.Exitoso, r.Mensaje);
+            return r;
+        }
+    }
+
+    private static Dispositivo NuevoDispositivo(SyncService sync, string email)
+    {
+        var vault = Entorno.NuevoVault();
+        var usuario = new Usuario { Email = email };
+        using (var db = new AppDbContext()) { db.Database.EnsureCreated(); db.Usuarios.Add(usuario); db.SaveChanges(); }
+        return new(vault, Convert.FromHexString(VaultKeyService.CurrentKey), sync, usuario);
+    }
+
+    [Fact]
+    public async Task Dos_vaults_de_una_cuenta_convergen()
+    {
+        var enc = new EncriptacionService();
+        enc.InicializarClaveConBytes(RandomNumberGenerator.GetBytes(32));
+        var (syncA, _, cuenta) = await fx.CuentaAsync("Compartida-1");
+        var a = NuevoDispositivo(syncA, cuenta.Email);
+        // Two categories of one name on A: the older keeps the entries of the other.
+        var hace = DateTime.UtcNow.AddMinutes(-1);
+        var trabajo = new Categoria { UsuarioId = a.Usuario.Id, Nombre = "Trabajo", FechaCreacion = hace, FechaModificacion = hace };
+        var otra = new Categoria { UsuarioId = a.Usuario.Id, Nombre = "TRABAJO" };
+        var banco = new Entrada { UsuarioId = a.Usuario.Id, Titulo = "Banco", ContrasenaCifrada = enc.Cifrar("uno") };
+        a.Guardar(trabajo, otra, banco,
+            new Entrada { UsuarioId = a.Usuario.Id, CategoriaId = otra.Id, Titulo = "Correo", ContrasenaCifrada = enc.Cifrar("dos") });
+        Assert.Equal(4, (await a.SincronizarAsync(enc)).Subidas);
+
+        // Device B signs in; offline it made a category of the same name, later, with an entry in it.
+        var syncB = new SyncService(fx.Ajustes());
+        Assert.True((await syncB.LoginCompletoAsync(cuenta.Email, "Compartida-1")).Exito);
+        var b = NuevoDispositivo(syncB, cuenta.Email);
+        var trabajoB = new Categoria { UsuarioId = b.Usuario.Id, Nombre = " trabajo" };
+        b.Guardar(trabajoB,
+            new Entrada { UsuarioId = b.Usuario.Id, CategoriaId = trabajoB.Id, Titulo = "Nube", ContrasenaCifrada = enc.Cifrar("tres") });
+        await b.SincronizarAsync(enc);
+
+        var (categorias, entradas) = b.Leer();
+        Assert.Equal(trabajo.Id, Assert.Single(categorias).Id);
+        Assert.Equal(["Banco", "Correo", "Nube"], entradas.Select(e => e.Titulo));
+        Assert.Equal([null, trabajo.Id, trabajo.Id], entradas.Select(e => e.CategoriaId));
+        Assert.Equal("dos", enc.DescifrarAuto(entradas[1].ContrasenaCifrada, entradas[1].IV));
+
+        // Both edit Banco; the older edit (A's) is synced last and loses. Only A's edit goes up.
+        a.Editar(banco.Id, "Banco A");
+        b.Editar(banco.Id, "Banco B");
+        await b.SincronizarAsync(enc);
+        Assert.Equal(1, (await a.SincronizarAsync(enc)).Subidas);
+        await b.SincronizarAsync(enc);
+
+        foreach (var d in new[] { a, b })
+        {
+            (categorias, entradas) = d.Leer();
+            Assert.Equal(trabajo.Id, Assert.Single(categorias).Id);
+            Assert.Equal(["Banco B", "Correo", "Nube"], entradas.Select(e => e.Titulo));
+            Assert.Equal([null, trabajo.Id, trabajo.Id], entradas.Select(e => e.CategoriaId));
+        }
+    }
+
+    [Fact]
+    public async Task Una_categoria_borrada_no_absorbe_a_otra_nueva_del_mismo_nombre()
+    {
+        var (syncA, _, cuenta) = await fx.CuentaAsync("Compartida-1");
+        var a = NuevoDispositivo(syncA, cuenta.Email);
+        var casa = new Categoria { UsuarioId = a.Usuario.Id, Nombre = "Casa" };
+        a.Guardar(casa);
+        await a.SincronizarAsync();
+        casa.EliminadoEn = casa.FechaModificacion = DateTime.UtcNow;
+        a.Activar();
+        using (var db = new AppDbContext()) { db.Update(casa); db.SaveChanges(); }
+        await a.SincronizarAsync();
+
+        // Later, offline, B makes a new "Casa" with an entry.
+        var syncB = new SyncService(fx.Ajustes());
+        Assert.True((await syncB.LoginCompletoAsync(cuenta.Email, "Compartida-1")).Exito);
+        var b = NuevoDispositivo(syncB, cuenta.Email);
+        var nueva = new Categoria { UsuarioId = b.Usuario.Id, Nombre = "Casa" };
+        b.Guardar(nueva, new Entrada { UsuarioId = b.Usuario.Id, CategoriaId = nueva.Id, Titulo = "Alarma", ContrasenaCifrada = "x" });
+        await b.SincronizarAsync();
+        await a.SincronizarAsync();
+        await a.SincronizarAsync();
+
+        foreach (var d in new[] { a, b })
+        {
+            var (categorias, entradas) = d.Leer();
+            Assert.Equal(nueva.Id, Assert.Single(categorias, c => c.EliminadoEn == null).Id);
+            Assert.Equal(nueva.Id, Assert.Single(entradas).CategoriaId);
+        }
+    }
+}
