@@ -201,7 +201,7 @@ public class KdfMigrationService
 
     // ── Helpers privados ──────────────────────────────────────────────────────
 
-    private async Task RecifrarEntradasAsync(EncriptacionService encNueva, CancellationToken ct)
+    internal async Task RecifrarEntradasAsync(EncriptacionService encNueva, CancellationToken ct)
     {
         using var db = new AppDbContext();
         // One transaction covers every entry, so either all re-encrypted values are saved or none

@@ -74,42 +74,10 @@ public partial class CambioContrasenaViewModel : ObservableObject
             }
 
             // ── Paso 2: re-cifrar entradas (también las eliminadas) y actualizar el usuario ──
+            // Same re-encryption as the KDF migration: every entry and custom field, IV cleared.
+            await new KdfMigrationService(_encriptacion).RecifrarEntradasAsync(encNueva, CancellationToken.None);
             using (var db = new AppDbContext())
             {
-                var ahora = DateTime.UtcNow;
-                // null when the value does not open with the current key.
-                string? Recifrar(string? cifrado, string? iv)
-                {
-                    if (string.IsNullOrEmpty(cifrado)) return cifrado;
-                    try { return encNueva.Cifrar(_encriptacion.DescifrarAuto(cifrado, iv)); }
-                    catch { return null; }
-                }
-
-                var entradas = await db.Entradas
-                    .Include(e => e.CamposPersonalizados)
-                    .Where(e => e.UsuarioId == _usuario.Id)
-                    .ToListAsync();
-                foreach (var e in entradas)
-                {
-                    // An unreadable entry is left intact, as KdfMigrationService does.
-                    var contrasena = Recifrar(e.ContrasenaCifrada, e.IV);
-                    if (contrasena == null) continue;
-                    e.ContrasenaCifrada = contrasena;
-                    e.UsuarioCifrado = Recifrar(e.UsuarioCifrado, e.IV) ?? e.UsuarioCifrado;
-                    e.UrlCifrada     = Recifrar(e.UrlCifrada, e.IV)     ?? e.UrlCifrada;
-                    e.NotasCifradas  = Recifrar(e.NotasCifradas, e.IV)  ?? e.NotasCifradas;
-                    foreach (var c in e.CamposPersonalizados)
-                    {
-                        var valor = Recifrar(c.ValorCifrado, c.IV);
-                        if (valor == null) continue;
-                        c.ValorCifrado = valor;
-                        c.IV = string.Empty;
-                        c.FechaModificacion = ahora;
-                    }
-                    e.IV = string.Empty;
-                    e.FechaModificacion = ahora;
-                }
-
                 var fila = await db.Usuarios.FirstAsync(u => u.Id == _usuario.Id);
                 foreach (var u in new[] { fila, _usuario })
                 {
@@ -117,7 +85,7 @@ public partial class CambioContrasenaViewModel : ObservableObject
                     u.SaltMaestra = salt;
                     u.KdfVersion = 1;
                     u.KeyVerifier = null;
-                    u.FechaModificacion = ahora;
+                    u.FechaModificacion = DateTime.UtcNow;
                 }
                 await db.SaveChangesAsync();
             }
