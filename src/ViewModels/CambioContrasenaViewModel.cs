@@ -57,8 +57,8 @@ public partial class CambioContrasenaViewModel : ObservableObject
             string saltRec = EncriptacionService.GenerarSalt();
             await Task.Run(() =>
             {
-                encNueva.InicializarClave(nueva, salt);
                 masterKey = KdfService.DerivarMasterKey(nueva, null, salt, 1);
+                encNueva.InicializarClaveConBytes(masterKey);
                 dbKey = KdfService.DerivarDbKey(masterKey);
                 hash = EncriptacionService.HashContrasena(nueva);
                 codigo = EncriptacionService.GenerarCodigoEmergencia();

@@ -238,14 +238,10 @@ public partial class LoginViewModel : ObservableObject
         var master = KdfService.DerivarMasterKey(contrasena, factor2, salt, kdfVersion);
         var dbKey = KdfService.DerivarDbKey(master);
         VaultKeyService.SetDerivedKey(dbKey);
-        if (kdfVersion == 1)
-            _encriptacion.InicializarClave(contrasena, salt);
-        else
-        {
-            var dataKey = KdfService.DerivarDataKey(master);
-            _encriptacion.InicializarClaveConBytes(dataKey);
-            CryptographicOperations.ZeroMemory(dataKey);
-        }
+        // Version 1: the data key is the master key itself (the PBKDF2 bytes of InicializarClave).
+        var dataKey = kdfVersion == 1 ? master : KdfService.DerivarDataKey(master);
+        _encriptacion.InicializarClaveConBytes(dataKey);
+        CryptographicOperations.ZeroMemory(dataKey);
         CryptographicOperations.ZeroMemory(master);
         CryptographicOperations.ZeroMemory(dbKey);
     }
