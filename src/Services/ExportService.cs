@@ -61,7 +61,7 @@ public class ExportService
                 Titulo = e.Titulo,
                 Usuario = string.IsNullOrEmpty(e.UsuarioCifrado) ? string.Empty : _encriptacion.DescifrarAuto(e.UsuarioCifrado, e.IV),
                 Contrasena = _encriptacion.DescifrarAuto(e.ContrasenaCifrada, e.IV),
-                Url = e.Url ?? string.Empty,
+                Url = LeerUrl(e),
                 Notas = string.IsNullOrEmpty(e.NotasCifradas) ? string.Empty : _encriptacion.DescifrarAuto(e.NotasCifradas, e.IV),
                 Favorito = e.Favorito,
                 FechaExpiracion = e.FechaExpiracion,
@@ -194,6 +194,7 @@ public class ExportService
             var contrasenaCif = _encriptacion.Cifrar(e.Contrasena);
             var usuarioCif = string.IsNullOrEmpty(e.Usuario) ? string.Empty : _encriptacion.Cifrar(e.Usuario);
             var notasCif = string.IsNullOrEmpty(e.Notas) ? string.Empty : _encriptacion.Cifrar(e.Notas);
+            var urlCif = string.IsNullOrEmpty(e.Url) ? string.Empty : _encriptacion.Cifrar(e.Url);
 
             if (existente == null)
             {
@@ -207,11 +208,13 @@ public class ExportService
                     UsuarioCifrado = usuarioCif,
                     NotasCifradas = notasCif,
                     IV = string.Empty,
+                    UrlCifrada = urlCif,
                     Url = e.Url,
                     Favorito = e.Favorito,
                     FechaExpiracion = e.FechaExpiracion,
                     FechaCreacion = e.FechaModificacion,
-                    FechaModificacion = e.FechaModificacion
+                    // Now, as the CSV imports do, so the next sync uploads it.
+                    FechaModificacion = DateTime.UtcNow
                 });
                 importadas++;
                 continue;
@@ -227,10 +230,11 @@ public class ExportService
                 existente.UsuarioCifrado = usuarioCif;
                 existente.NotasCifradas = notasCif;
                 existente.IV = string.Empty;
+                existente.UrlCifrada = urlCif;
                 existente.Url = e.Url;
                 existente.Favorito = e.Favorito;
                 existente.FechaExpiracion = e.FechaExpiracion;
-                existente.FechaModificacion = e.FechaModificacion;
+                existente.FechaModificacion = DateTime.UtcNow;
                 existente.EliminadoEn = null;
                 importadas++;
             }
@@ -279,7 +283,7 @@ public class ExportService
 
             sb.AppendLine(string.Join(",",
                 CsvEscape(e.Titulo),
-                CsvEscape(e.Url ?? string.Empty),
+                CsvEscape(LeerUrl(e)),
                 CsvEscape(username),
                 CsvEscape(password),
                 CsvEscape(notas),
@@ -290,6 +294,14 @@ public class ExportService
         // Only the byte array returned here is zeroed by the callers. The StringBuilder and string
         // copies stay in memory.
         return (Encoding.UTF8.GetBytes(sb.ToString()), entradas.Count);
+    }
+
+    // The URL as EntradaDetalleViewModel reads it: UrlCifrada when present, else the plain Url.
+    private string LeerUrl(Entrada e)
+    {
+        if (!string.IsNullOrEmpty(e.UrlCifrada))
+            try { return _encriptacion.DescifrarAuto(e.UrlCifrada, e.IV); } catch { }
+        return e.Url ?? string.Empty;
     }
 
     public async Task<string> ExportarCsvAsync(Usuario usuario, string rutaDestino)
@@ -415,9 +427,11 @@ public class ExportService
         using var db = new AppDbContext();
 
         // Cargar categorías en memoria (evita matching con ToLower en SQL que no funciona con Unicode)
-        var categoriaCache = await db.Categorias
+        var categorias = await db.Categorias
             .Where(c => c.UsuarioId == usuario.Id && c.EliminadoEn == null)
-            .ToDictionaryAsync(c => c.Nombre.ToLower());
+            .ToListAsync();
+        // Two live categories may share a name until a sync folds them: the first of each is used.
+        var categoriaCache = categorias.GroupBy(c => c.Nombre.ToLower()).ToDictionary(g => g.Key, g => g.First());
 
         var importadas = 0;
 
@@ -458,6 +472,7 @@ public class ExportService
             var contrasenaCif = _encriptacion.Cifrar(e.Contrasena);
             var usuarioCif = string.IsNullOrEmpty(e.Usuario) ? string.Empty : _encriptacion.Cifrar(e.Usuario);
             var notasCif = string.IsNullOrEmpty(e.Notas) ? string.Empty : _encriptacion.Cifrar(e.Notas);
+            var urlCif = string.IsNullOrEmpty(e.Url) ? string.Empty : _encriptacion.Cifrar(e.Url);
 
             db.Entradas.Add(new Entrada
             {
@@ -468,6 +483,7 @@ public class ExportService
                 ContrasenaCifrada = contrasenaCif,
                 NotasCifradas = notasCif,
                 IV = string.Empty,
+                UrlCifrada = urlCif,
                 Url = e.Url,
                 Favorito = e.Favorito,
                 FechaCreacion = DateTime.UtcNow,
@@ -752,9 +768,11 @@ public class ExportService
 
         using var db = new AppDbContext();
 
-        var categoriaCache = await db.Categorias
+        var categorias = await db.Categorias
             .Where(c => c.UsuarioId == usuario.Id && c.EliminadoEn == null)
-            .ToDictionaryAsync(c => c.Nombre.ToLower());
+            .ToListAsync();
+        // Two live categories may share a name until a sync folds them: the first of each is used.
+        var categoriaCache = categorias.GroupBy(c => c.Nombre.ToLower()).ToDictionary(g => g.Key, g => g.First());
 
         var importadas = 0;
 
@@ -797,6 +815,7 @@ public class ExportService
                 ContrasenaCifrada = _encriptacion.Cifrar(e.Contrasena),
                 NotasCifradas = string.IsNullOrEmpty(e.Notas) ? string.Empty : _encriptacion.Cifrar(e.Notas),
                 IV = string.Empty,
+                UrlCifrada = string.IsNullOrEmpty(e.Url) ? string.Empty : _encriptacion.Cifrar(e.Url),
                 Url = e.Url,
                 Favorito = e.Favorito,
                 FechaCreacion = DateTime.UtcNow,

@@ -91,8 +91,9 @@ public partial class MainViewModel : ObservableObject
             Entrada = e,
             Titulo = e.Titulo,
             Usuario = Descifrar(e.UsuarioCifrado, e.IV),
-            Url = e.Url ?? string.Empty,
-            CategoriaNombre = e.Categoria?.Nombre ?? string.Empty,
+            // As EntradaDetalleViewModel reads it: UrlCifrada when present, else the plain Url.
+            Url = Descifrar(e.UrlCifrada, e.IV) is { Length: > 0 } url ? url : e.Url ?? string.Empty,
+            CategoriaNombre = e.Categoria is { EliminadoEn: null } c ? c.Nombre : string.Empty,
             Favorito = e.Favorito
         }).ToList();
         AplicarFiltro();

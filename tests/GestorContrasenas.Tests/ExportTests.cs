@@ -182,6 +182,23 @@ public class ExportTests
     }
 
     [Fact]
+    public async Task CsvSeImportaConDosCategoriasVivasDelMismoNombre()
+    {
+        // A .vault import can leave two live "Trabajo" until a sync folds them.
+        var (u, enc) = Boveda.Nueva();
+        using (var db = new AppDbContext())
+        {
+            db.Categorias.AddRange(new Categoria { UsuarioId = u.Id, Nombre = "Trabajo" }, new Categoria { UsuarioId = u.Id, Nombre = "trabajo" });
+            db.SaveChanges();
+        }
+        var ruta = Boveda.Fichero(".csv");
+        File.WriteAllText(ruta, "folder,favorite,type,name,notes,fields,reprompt,login_uri,login_username,login_password,login_totp\n" +
+            "TRABAJO,,login,Correo,,,0,https://c.es,ana,pw1,");
+        Assert.Equal((true, "Importadas 1 de 1 entradas correctamente.", 1), await new ExportService(enc).ImportarCsvAsync(u, ruta));
+        Assert.Equal("Correo|ana|pw1|https://c.es||Trabajo|", Assert.Single(Boveda.Leer(u, enc)), ignoreCase: true);
+    }
+
+    [Fact]
     public async Task CsvVacioOSinEntradasSeRechaza()
     {
         var svc = new ExportService(new EncriptacionService());

@@ -140,4 +140,57 @@ public class SyncTests(ServidorFixture fx)
             Assert.Equal(nueva.Id, Assert.Single(entradas).CategoriaId);
         }
     }
+
+    [Fact]
+    public async Task La_url_de_una_entrada_llega_a_otro_vault_y_a_su_csv()
+    {
+        var enc = new EncriptacionService();
+        enc.InicializarClaveConBytes(RandomNumberGenerator.GetBytes(32));
+        var (syncA, _, cuenta) = await fx.CuentaAsync("Compartida-1");
+        var a = NuevoDispositivo(syncA, cuenta.Email);
+        // Saved as EntradaDetalleViewModel saves it; the upload carries only UrlCifrada.
+        a.Guardar(new Entrada
+        {
+            UsuarioId = a.Usuario.Id, Titulo = "Nube", ContrasenaCifrada = enc.Cifrar("pw"),
+            UrlCifrada = enc.Cifrar("https://nube.example.net"), Url = "https://nube.example.net"
+        });
+        await a.SincronizarAsync(enc);
+
+        var b = await OtroDispositivoAsync(cuenta.Email);
+        await b.SincronizarAsync(enc);
+        var ruta = Boveda.Fichero(".csv");
+        await new ExportService(enc).ExportarCsvAsync(b.Usuario, ruta);
+        Assert.Contains("Nube,https://nube.example.net,,pw,,,0", File.ReadAllLines(ruta));
+    }
+
+    [Fact]
+    public async Task Un_vault_importado_llega_a_otro_vault_con_sus_urls()
+    {
+        var enc = new EncriptacionService();
+        enc.InicializarClaveConBytes(RandomNumberGenerator.GetBytes(32));
+        var (u, encCopia) = Boveda.Nueva();
+        Boveda.Sembrar(u, encCopia);
+        var copia = Boveda.Fichero(".vault");
+        await new ExportService(encCopia).ExportarAsync(u, copia, "clave export");
+
+        // The backup's rows are older than A's last sync: the import makes them new.
+        var (syncA, _, cuenta) = await fx.CuentaAsync("Compartida-1");
+        var a = NuevoDispositivo(syncA, cuenta.Email);
+        await a.SincronizarAsync(enc);
+        Assert.Equal(2, (await new ExportService(enc).ImportarAsync(a.Usuario, copia, "clave export")).importadas);
+        await a.SincronizarAsync(enc);
+
+        var b = await OtroDispositivoAsync(cuenta.Email);
+        await b.SincronizarAsync(enc);
+        var entradas = b.Leer().Entradas;
+        Assert.Equal(["Banco", "Correo"], entradas.Select(e => e.Titulo));
+        Assert.Equal("https://correo.ejemplo.es", enc.DescifrarAuto(entradas[1].UrlCifrada!, entradas[1].IV));
+    }
+
+    private async Task<Dispositivo> OtroDispositivoAsync(string email)
+    {
+        var sync = new SyncService(fx.Ajustes());
+        Assert.True((await sync.LoginCompletoAsync(email, "Compartida-1")).Exito);
+        return NuevoDispositivo(sync, email);
+    }
 }
