@@ -133,6 +133,7 @@ public partial class MainWindow : Window
     private void BtnCambiarContrasena_Click(object sender, RoutedEventArgs e)
     {
         new CambioContrasenaWindow(_usuario) { Owner = this }.ShowDialog();
+        _vm.KdfVersionActual = _usuario.KdfVersion;
     }
 
     private void BtnExport_Click(object sender, RoutedEventArgs e)

@@ -104,6 +104,8 @@ public partial class CambioContrasenaViewModel : ObservableObject
             s.SaltMaestraCache = salt;
             s.KdfVersionCache = 1;
             s.KeyVerifierCache = null;
+            // Every re-encrypted entry goes up in step 5, as after a migration.
+            s.UltimaSincronizacion = DateTime.MinValue;
             App.Settings.Guardar();
             VaultKeyService.EliminarSegundoFactor(_usuario.Email);
 

@@ -198,6 +198,15 @@ public partial class LoginViewModel : ObservableObject
             {
                 await db.Database.EnsureCreatedAsync();
             }
+            catch (SqliteException ex) when (r.Exito && ex.SqliteErrorCode == 26)
+            {
+                // The server accepted the password, so this vault was keyed before a change made
+                // on another device: it is made again, as on a new device, and its first sync fills it.
+                SqliteConnection.ClearAllPools();
+                File.Delete(DbPathService.CurrentPath);
+                Ajustes.UltimaSincronizacion = DateTime.MinValue;
+                await db.Database.EnsureCreatedAsync();
+            }
             catch (SqliteException)
             {
                 // The derived key does not open this vault.
@@ -226,9 +235,15 @@ public partial class LoginViewModel : ObservableObject
             await db.SaveChangesAsync();
         }
 
+        // A version-1 account is migrated next: its entries come down first, under the v1 keys, so
+        // the migration re-encrypts them. The migration needs the server, so only online.
+        bool migrar = r.Exito && kdfVersion == 1;
+        if (migrar)
+            await _sync.SincronizarAsync(usuario, _encriptacion);
+
         GuardarCaches(correo, salt, kdfVersion, keyVerifier);
         LoginCorrecto?.Invoke(usuario);
-        if (kdfVersion == 1)
+        if (migrar)
             MigracionNecesaria?.Invoke(correo, contrasena, salt);
     }
 

@@ -174,6 +174,11 @@ public partial class MigracionWindow : Window
             PwdContrasena.Clear();
             PwdSegundoFactor.Clear();
 
+            // The offline caches follow the migrated account.
+            _settings.Settings.KdfVersionCache = _kdfVersionDestino;
+            _settings.Settings.KeyVerifierCache = resultado.KeyVerifier;
+            _settings.Guardar();
+
             // Set only after every check passes; the caller reads it after ShowDialog returns.
             LoginInlineExitoso = true;
             Close();
