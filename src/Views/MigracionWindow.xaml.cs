@@ -65,6 +65,17 @@ public partial class MigracionWindow : Window
                 _settings.Settings.JwtToken ?? string.Empty,
                 CancellationToken.None);
 
+            // The migration changed the data key, which the recovery blob wraps: a new emergency
+            // code for the migrated key, sent while the token is still set, as the password change
+            // does. If the server refuses it, the migration still stands.
+            string codigo = EncriptacionService.GenerarCodigoEmergencia();
+            string saltRec = EncriptacionService.GenerarSalt();
+            string blob = App.Encriptacion.CifrarClaveParaRecuperacion(codigo, saltRec);
+            var (hash, hashRec) = await Task.Run(() => (EncriptacionService.HashContrasena(_contrasena),
+                EncriptacionService.HashContrasena(codigo.Replace("-", ""))));
+            if (await App.Sync.ActualizarContrasenaAsync(hash, _saltBase64, hashRec, blob, saltRec))
+                new CodigoEmergenciaWindow(codigo) { Owner = this }.ShowDialog();
+
             // Reset only after MigrarAsync succeeds: the postpone counter, the last sync time and
             // the JWT are cleared, so the next sign-in starts from a full sync.
             _settings.Settings.PosponerMigracionContar = 0;

@@ -98,14 +98,18 @@ app.MapPost("/api/auth/actualizarContrasena", (HttpRequest req, ContrasenaPetici
     if (string.IsNullOrEmpty(r.NuevaHashMaestra) || string.IsNullOrEmpty(r.NuevoSalt)) return Results.BadRequest();
     lock (c)
     {
+        // The client writes a changed or recovered password (a new salt) in the v1 scheme; with
+        // the same salt only the hash and the recovery data change.
+        if (c.Salt != r.NuevoSalt)
+        {
+            c.KdfVersion = 1;
+            c.KeyVerifier = null;
+        }
         c.HashMaestra = r.NuevaHashMaestra;
         c.Salt = r.NuevoSalt;
         c.HashRecuperacion = r.NuevoHashRecuperacion ?? c.HashRecuperacion;
         c.ClaveCifrada = r.NuevaClaveCifrada ?? c.ClaveCifrada;
         c.SaltRecuperacion = r.NuevoSaltRecuperacion ?? c.SaltRecuperacion;
-        // The client writes a changed or recovered password in the v1 scheme.
-        c.KdfVersion = 1;
-        c.KeyVerifier = null;
     }
     return Results.Ok();
 });
