@@ -427,11 +427,7 @@ public class ExportService
         using var db = new AppDbContext();
 
         // Cargar categorías en memoria (evita matching con ToLower en SQL que no funciona con Unicode)
-        var categorias = await db.Categorias
-            .Where(c => c.UsuarioId == usuario.Id && c.EliminadoEn == null)
-            .ToListAsync();
-        // Two live categories may share a name until a sync folds them: the first of each is used.
-        var categoriaCache = categorias.GroupBy(c => c.Nombre.ToLower()).ToDictionary(g => g.Key, g => g.First());
+        var categoriaCache = await CategoriasPorNombreAsync(db, usuario);
 
         var importadas = 0;
 
@@ -501,6 +497,14 @@ public class ExportService
 
         return (true, msg, importadas);
     }
+
+    // The user's live categories by lower-case name. Two may share a name until a sync folds them:
+    // the first of each is used.
+    private static async Task<Dictionary<string, Categoria>> CategoriasPorNombreAsync(AppDbContext db, Usuario usuario)
+        => (await db.Categorias
+                .Where(c => c.UsuarioId == usuario.Id && c.EliminadoEn == null)
+                .ToListAsync())
+            .GroupBy(c => c.Nombre.ToLower()).ToDictionary(g => g.Key, g => g.First());
 
     private class EntradaCsvRaw
     {
@@ -768,11 +772,7 @@ public class ExportService
 
         using var db = new AppDbContext();
 
-        var categorias = await db.Categorias
-            .Where(c => c.UsuarioId == usuario.Id && c.EliminadoEn == null)
-            .ToListAsync();
-        // Two live categories may share a name until a sync folds them: the first of each is used.
-        var categoriaCache = categorias.GroupBy(c => c.Nombre.ToLower()).ToDictionary(g => g.Key, g => g.First());
+        var categoriaCache = await CategoriasPorNombreAsync(db, usuario);
 
         var importadas = 0;
 

@@ -80,9 +80,7 @@ public class SyncTests(ServidorFixture fx)
         Assert.Equal(4, (await a.SincronizarAsync(enc)).Subidas);
 
         // Device B signs in; offline it made a category of the same name, later, with an entry in it.
-        var syncB = new SyncService(fx.Ajustes());
-        Assert.True((await syncB.LoginCompletoAsync(cuenta.Email, "Compartida-1")).Exito);
-        var b = NuevoDispositivo(syncB, cuenta.Email);
+        var b = await OtroDispositivoAsync(cuenta.Email);
         var trabajoB = new Categoria { UsuarioId = b.Usuario.Id, Nombre = " trabajo" };
         b.Guardar(trabajoB,
             new Entrada { UsuarioId = b.Usuario.Id, CategoriaId = trabajoB.Id, Titulo = "Nube", ContrasenaCifrada = enc.Cifrar("tres") });
@@ -124,9 +122,7 @@ public class SyncTests(ServidorFixture fx)
         await a.SincronizarAsync();
 
         // Later, offline, B makes a new "Casa" with an entry.
-        var syncB = new SyncService(fx.Ajustes());
-        Assert.True((await syncB.LoginCompletoAsync(cuenta.Email, "Compartida-1")).Exito);
-        var b = NuevoDispositivo(syncB, cuenta.Email);
+        var b = await OtroDispositivoAsync(cuenta.Email);
         var nueva = new Categoria { UsuarioId = b.Usuario.Id, Nombre = "Casa" };
         b.Guardar(nueva, new Entrada { UsuarioId = b.Usuario.Id, CategoriaId = nueva.Id, Titulo = "Alarma", ContrasenaCifrada = "x" });
         await b.SincronizarAsync();
