@@ -260,9 +260,11 @@ public class EncriptacionService
             aes.Key = claveDeCodigo;
             aes.IV = iv;
             using var decryptor = aes.CreateDecryptor();
-            // CBC has no tag, so a wrong code is caught only by a padding error; it can still
-            // return a wrong key of any length.
-            _claveMaestra = decryptor.TransformFinalBlock(cifrado, 0, cifrado.Length);
+            // CBC has no tag, so a wrong code is caught by a padding error or, when the padding
+            // happens to pass, by a result that is not a 32-byte key.
+            byte[] clave = decryptor.TransformFinalBlock(cifrado, 0, cifrado.Length);
+            if (clave.Length != 32) return false;
+            _claveMaestra = clave;
             return true;
         }
         catch { return false; }

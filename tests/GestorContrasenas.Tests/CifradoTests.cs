@@ -92,5 +92,10 @@ public class CifradoTests
         var recuperada = new EncriptacionService();
         Assert.True(recuperada.RestaurarClaveDesdeRecuperacion("ABCDE-23456-FGHJK-789MN", salt, blob));
         Assert.Equal("antiguo", recuperada.DescifrarAuto(enc.Cifrar("antiguo"), null));
+
+        // What a mistyped code gives when the padding happens to pass: bytes that are no key.
+        var mal = new EncriptacionService();
+        Assert.False(mal.RestaurarClaveDesdeRecuperacion("ABCDE-23456-FGHJK-789MN", salt, CbcConIv(claveDeCodigo, clave[..20])));
+        Assert.False(mal.TieneClave);
     }
 }
