@@ -15,6 +15,7 @@ public partial class EntradaDetalleViewModel : ObservableObject
     private readonly EncriptacionService _encriptacion;
     private readonly Entrada? _entradaOriginal;
     private CancellationTokenSource? _ctsPortapapeles;
+    private bool _notasIlegibles;
 
     // ── Datos del formulario ─────────────────────────
     [ObservableProperty] private string titulo = string.Empty;
@@ -106,7 +107,11 @@ public partial class EntradaDetalleViewModel : ObservableObject
                     Notas = _encriptacion.DescifrarAuto(
                         _entradaOriginal.NotasCifradas, _entradaOriginal.IV);
                 }
-                catch { }
+                catch
+                {
+                    MensajeError = "Error al descifrar — la clave puede ser incorrecta.";
+                    _notasIlegibles = true;
+                }
             }
 
             if (_entradaOriginal.CategoriaId.HasValue)
@@ -251,10 +256,12 @@ public partial class EntradaDetalleViewModel : ObservableObject
             entradaGuardada.CategoriaId = CategoriaSeleccionada?.Id;
             entradaGuardada.ContrasenaCifrada = contrasenaCifrada;
             entradaGuardada.UsuarioCifrado = usuarioCifrado;
-            entradaGuardada.NotasCifradas = notasCifradas;
+            // Notes that could not be read and are still empty keep their stored text and IV.
+            bool conservarNotas = _notasIlegibles && string.IsNullOrEmpty(Notas);
+            if (!conservarNotas) entradaGuardada.NotasCifradas = notasCifradas;
             entradaGuardada.UrlCifrada = urlCifrada;
             entradaGuardada.Url = Url;
-            entradaGuardada.IV = string.Empty;
+            if (!conservarNotas) entradaGuardada.IV = string.Empty;
             entradaGuardada.Favorito = Favorito;
             entradaGuardada.FechaModificacion = DateTime.UtcNow;
         }
