@@ -155,10 +155,13 @@ public partial class RecuperarContrasenaWindow : Window
             // Dashes are stripped before hashing, so the stored hash matches the code without
             // separators.
             string nuevoHash   = EncriptacionService.HashContrasena(nuevoCodigo.Replace("-", ""));
-            // This call is not awaited, so its failures do not reach the catch below and the
-            // window may close before it finishes.
-            App.Sync.ActualizarContrasenaAsync(
-                usuario.HashMaestra, usuario.SaltMaestra, nuevoHash, nuevoBlob, nuevoSalt);
+            // Until the server takes the new hash and blob, the old code stays the valid one.
+            if (!await App.Sync.ActualizarContrasenaAsync(
+                    usuario.HashMaestra, usuario.SaltMaestra, nuevoHash, nuevoBlob, nuevoSalt))
+            {
+                MostrarError("No se pudo actualizar la contraseña en el servidor. Comprueba la conexión e inténtalo de nuevo.");
+                return;
+            }
 
             PrgRecuperar.Visibility = Visibility.Collapsed;
             // The new code is shown before the window closes, because the old code no longer
