@@ -7,8 +7,9 @@ using Microsoft.EntityFrameworkCore;
 namespace GestorContrasenas.WPF.Services;
 
 /// <summary>
-/// Looks up a site icon by domain. Every download result, including "no icon", is cached in the
-/// FaviconCache table, so each domain is fetched from the network at most once.
+/// Looks up a site icon by domain. Every answer of the icon server, including "no icon", is cached
+/// in the FaviconCache table, so each domain is fetched at most once; a request that gets no
+/// answer (offline, timeout) is not cached and is tried again on a later lookup.
 /// </summary>
 public class FaviconService
 {
@@ -78,19 +79,26 @@ public class FaviconService
             // Si el resultado es muy pequeño es el ícono genérico de Google
             if (bytes.Length < 150) bytes = null;
         }
+        catch (HttpRequestException ex) when (ex.StatusCode is not null)
+        {
+            // Dominio sin favicon — imagen queda null
+        }
         catch
         {
-            // Sin internet o dominio sin favicon — imagen queda null
+            // Sin internet o sin respuesta: no se guarda, se reintenta en otra consulta
+            return null;
         }
 
-        // 4. Guardar en caché siempre (null = sin favicon disponible)
+        // 4. Guardar en caché (null = sin favicon disponible)
         db.FaviconCache.Add(new FaviconCache
         {
             Dominio       = dominio,
             Imagen        = bytes,
             FechaDescarga = DateTime.UtcNow,
         });
-        await db.SaveChangesAsync();
+        // A concurrent lookup of the same domain may have stored its row first.
+        try { await db.SaveChangesAsync(); }
+        catch (DbUpdateException) { }
 
         return bytes;
     }
