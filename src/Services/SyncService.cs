@@ -497,16 +497,19 @@ public class SyncService
             foreach (var dup in duplicadas)
             {
                 // The category Id is the only filter, so entries are repointed whatever their
-                // UsuarioId. All removals and reassignments are saved together in a single
-                // SaveChangesAsync call at the end.
+                // UsuarioId. All deletions and reassignments are saved together in a single
+                // SaveChangesAsync call at the end, and dated now so the next upload sends them.
                 var entradasAfectadas = await db.Entradas
                     .Where(e => e.CategoriaId == dup.Id)
                     .ToListAsync();
 
                 foreach (var e in entradasAfectadas)
+                {
                     e.CategoriaId = conservar.Id;
+                    e.FechaModificacion = DateTime.UtcNow;
+                }
 
-                db.Categorias.Remove(dup);
+                dup.EliminadoEn = dup.FechaModificacion = DateTime.UtcNow;
             }
         }
 
@@ -549,9 +552,10 @@ public class SyncService
                 if (porNombre != null)
                 {
                     // Fusionar: re-apuntar entradas de la categoría local al ID remoto y eliminar la local
+                    // (marked deleted and dated now, so the next upload sends the fold)
                     var entradasLocales = await db.Entradas.Where(e => e.CategoriaId == porNombre.Id).ToListAsync();
-                    foreach (var e in entradasLocales) e.CategoriaId = dto.Id;
-                    db.Categorias.Remove(porNombre);
+                    foreach (var e in entradasLocales) { e.CategoriaId = dto.Id; e.FechaModificacion = DateTime.UtcNow; }
+                    porNombre.EliminadoEn = porNombre.FechaModificacion = DateTime.UtcNow;
                     mapa[porNombre.Id] = dto.Id;
                 }
                 db.Categorias.Add(new Categoria

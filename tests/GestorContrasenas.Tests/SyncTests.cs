@@ -87,23 +87,40 @@ public class SyncTests(ServidorFixture fx)
         await b.SincronizarAsync(enc);
 
         var (categorias, entradas) = b.Leer();
-        Assert.Equal(trabajo.Id, Assert.Single(categorias).Id);
+        Assert.Equal(trabajo.Id, Assert.Single(categorias, c => c.EliminadoEn == null).Id);
         Assert.Equal(["Banco", "Correo", "Nube"], entradas.Select(e => e.Titulo));
         Assert.Equal([null, trabajo.Id, trabajo.Id], entradas.Select(e => e.CategoriaId));
         Assert.Equal("dos", enc.DescifrarAuto(entradas[1].ContrasenaCifrada, entradas[1].IV));
 
-        // Both edit Banco; the older edit (A's) is synced last and loses. Only A's edit goes up.
+        // Both edit Banco; the older edit (A's) is synced last and loses. A's edit goes up with
+        // its fold of TRABAJO (the deleted category and Correo moved out of it).
         a.Editar(banco.Id, "Banco A");
         b.Editar(banco.Id, "Banco B");
         await b.SincronizarAsync(enc);
-        Assert.Equal(1, (await a.SincronizarAsync(enc)).Subidas);
+        Assert.Equal(3, (await a.SincronizarAsync(enc)).Subidas);
         await b.SincronizarAsync(enc);
 
         foreach (var d in new[] { a, b })
         {
             (categorias, entradas) = d.Leer();
-            Assert.Equal(trabajo.Id, Assert.Single(categorias).Id);
+            Assert.Equal(trabajo.Id, Assert.Single(categorias, c => c.EliminadoEn == null).Id);
             Assert.Equal(["Banco B", "Correo", "Nube"], entradas.Select(e => e.Titulo));
+            Assert.Equal([null, trabajo.Id, trabajo.Id], entradas.Select(e => e.CategoriaId));
+        }
+
+        // A renames the kept category: the folded twins stay folded on both, and on a new device.
+        trabajo.Nombre = "Oficina";
+        trabajo.FechaModificacion = DateTime.UtcNow;
+        a.Activar();
+        using (var db = new AppDbContext()) { db.Update(trabajo); db.SaveChanges(); }
+        await a.SincronizarAsync(enc);
+        await b.SincronizarAsync(enc);
+        await a.SincronizarAsync(enc);
+        foreach (var d in new[] { a, b, await OtroDispositivoAsync(cuenta.Email) })
+        {
+            await d.SincronizarAsync(enc);
+            (categorias, entradas) = d.Leer();
+            Assert.Equal("Oficina", Assert.Single(categorias, c => c.EliminadoEn == null).Nombre);
             Assert.Equal([null, trabajo.Id, trabajo.Id], entradas.Select(e => e.CategoriaId));
         }
     }
