@@ -65,7 +65,7 @@ public class KdfMigrationService
 
         try
         {
-            // ── PASO 1: Backup ANTES de tocar cualquier cosa ──────────────────
+            // ── Backup ANTES de tocar cualquier cosa ──────────────────
             // Closing the pooled connections checkpoints the WAL into the file, so the copy holds
             // every committed row.
             SqliteConnection.ClearAllPools();
@@ -73,15 +73,15 @@ public class KdfMigrationService
             if (File.Exists(metaPath))
                 File.Copy(metaPath, metaBackup, overwrite: true);
 
-            // ── PASO 2: Re-encriptar entradas con la nueva clave ──────────────
+            // ── Re-encriptar entradas con la nueva clave ──────────────
             await RecifrarEntradasAsync(encNueva, ct);
 
-            // ── PASO 2.5: Obtener hash scrypt sobre la contraseña (v2/v3) ─────
-            // El servidor guarda seguridad.Derivar(contrasena + saltMaestra) en formato
-            // scrypt. El cliente debe enviar el MISMO formato (NO Argon2id raw).
+            // ── Obtener hash BCrypt sobre la contraseña (v2/v3) ─────
+            // El servidor guarda el hash de la contraseña en formato
+            // BCrypt. El cliente debe enviar el MISMO formato (NO Argon2id raw).
             // Si la BD local ya tiene HashMaestra (primera migración post-login),
             // usamos ese valor. En migraciones posteriores (contraseña sin cambiar),
-            // calculamos via HashContrasenaAsync que produce el mismo scrypt.
+            // calculamos via HashContrasena que produce el mismo BCrypt.
             string? hashContrasenaNueva;
             // If reading the stored hash fails for any reason, the hash is computed from the
             // password instead of aborting the migration.
@@ -90,7 +90,7 @@ public class KdfMigrationService
                 using var dbHash = new AppDbContext();
                 var u = await dbHash.Usuarios.FirstOrDefaultAsync(ct);
                 // HashMaestra ya existe desde el primer login → usar el existente.
-                // Si es null (no debería pasar tras login normal), calcular via scrypt
+                // Si es null (no debería pasar tras login normal), calcular via BCrypt
                 // para que el servidor pueda verificarlo igual que un hash de login.
                 hashContrasenaNueva = u?.HashMaestra
                     ?? EncriptacionService.HashContrasena(contrasena);
@@ -101,7 +101,7 @@ public class KdfMigrationService
                     EncriptacionService.HashContrasena(contrasena);
             }
 
-            // ── PASO 3: Re-key SQLCipher con la nueva dbKey ───────────────────
+            // ── Re-key SQLCipher con la nueva dbKey ───────────────────
             // Hacerlo ANTES de actualizar el servidor para que si falla la app
             // se quede consistente con la clave antigua (que aún sirve).
             var newHex = Convert.ToHexString(dbKey).ToLowerInvariant();
@@ -109,13 +109,13 @@ public class KdfMigrationService
             // key must be the one passed as the old key.
             ReKeyVault(dbPath, VaultKeyService.CurrentKey, newHex);
 
-            // ── PASO 4: Actualizar servidor con las nuevas credenciales ────────
-            // v3: envía el hash scrypt (seguridad.Derivar) en lugar del Argon2id raw.
+            // ── Actualizar servidor con las nuevas credenciales ────────
+            // v3: envía el hash BCrypt en lugar del Argon2id raw.
             await ActualizarServidorAsync(
                 apiUrl, jwtToken, kdfVersionDestino, keyVerifier,
                 hashContrasenaNueva, saltBase64, ct);
 
-            // ── PASO 5: COMMIT — rota después del re-key exitoso ──────────────
+            // ── COMMIT — rota después del re-key exitoso ──────────────
             VaultKeyService.SetDerivedKey(dbKey);
             // Only from here on does the running app use the new keys. Any exception before this
             // line leaves the restored file and the old keys matching each other.
@@ -127,7 +127,7 @@ public class KdfMigrationService
             else if (kdfVersionDestino == 2)
                 VaultKeyService.EliminarSegundoFactor(email);
 
-            // ── PASO 6: Eliminar backups ───────────────────────────────────────
+            // ── Eliminar backups ───────────────────────────────────────
             try { if (File.Exists(metaPath))   File.Delete(metaPath);   } catch { }
             // A backup left on disk is exactly what HayMigracionInterrumpida detects. It must
             // therefore be deleted only after the commit.
@@ -218,8 +218,8 @@ public class KdfMigrationService
                 var ivField = entrada.IV;
 
                 // Descifrar usando la clave anterior y re-cifrar con la nueva
-                // DescifrarAuto detecta automáticamente si usa formato v2 (sin IV)
-                // o v1 (con IV vacío), independientemente del valor de IV en el campo.
+                // DescifrarAuto detecta automáticamente el formato GCM (prefijo "3:") o CBC
+                // (con el IV en el campo o, si está vacío, al inicio del texto cifrado).
                 // Intentar con la clave primaria y, si falla, con la nueva (por si ya se re-cifró)
                 // Cada campo se descifra independientemente — si uno está corrupto (Tag=0x0000)
                 // no arrasar con los demás. Campos corruptos se omiten del re-cifrado y se
@@ -243,10 +243,10 @@ public class KdfMigrationService
                 var notas      = DescifrarCampo(entrada.NotasCifradas,     ivField);
 
                 // Solo actualizar si al menos uno de los campos principales pudo descifrarse
-                bool htieneContrasena = !string.IsNullOrEmpty(entrada.ContrasenaCifrada);
+                bool tieneContrasena = !string.IsNullOrEmpty(entrada.ContrasenaCifrada);
                 // If the password field exists but cannot be decrypted, the whole entry is
                 // skipped. Its other fields and custom fields then keep their old ciphertext.
-                if (htieneContrasena && contrasena == null)
+                if (tieneContrasena && contrasena == null)
                     continue; // entrada completamente inaccesible, dejar intacta
 
                 if (contrasena != null) entrada.ContrasenaCifrada = encNueva.Cifrar(contrasena);
@@ -349,7 +349,7 @@ public class KdfMigrationService
         http.DefaultRequestHeaders.Authorization =
             new AuthenticationHeaderValue("Bearer", jwtToken);
 
-        // PASO A — actualizar KDF en el servidor (endpoint dedicado)
+        // Actualizar KDF en el servidor (endpoint dedicado)
         var resp = await http.PatchAsJsonAsync("api/auth/actualizarKdf",
             new { kdfVersion, keyVerifier }, ct);
 
@@ -365,19 +365,19 @@ public class KdfMigrationService
             if (cuerpo400.Contains("reducir", StringComparison.OrdinalIgnoreCase))
             {
                 // Backend antiguo — usar el endpoint de cambio de contraseña como alternativa
-                var reqAlt = await http.PostAsJsonAsync("api/auth/actualizarContrasena", new
+                var respAlt = await http.PostAsJsonAsync("api/auth/actualizarContrasena", new
                 {
                     nuevohash       = nuevoHash,
                     nuevoSaltMaestra = nuevoSalt,
                     kdfVersion      = kdfVersion,
                     keyVerifier     = keyVerifier,
                 }, ct);
-                if (!reqAlt.IsSuccessStatusCode)
+                if (!respAlt.IsSuccessStatusCode)
                 {
                     var cuerpoAlt = string.Empty;
-                    try { cuerpoAlt = await reqAlt.Content.ReadAsStringAsync(ct); } catch { }
+                    try { cuerpoAlt = await respAlt.Content.ReadAsStringAsync(ct); } catch { }
                     throw new HttpRequestException(
-                        $"El servidor rechazó la actualización KDF ({(int)reqAlt.StatusCode}): {cuerpoAlt}");
+                        $"El servidor rechazó la actualización KDF ({(int)respAlt.StatusCode}): {cuerpoAlt}");
                 }
                 // If the fallback succeeds, the first response is not checked again.
                 return; // compat path completado

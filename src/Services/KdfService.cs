@@ -125,7 +125,7 @@ public static class KdfService
     /// </summary>
     public static string GenerarKeyVerifier(byte[] dataKey)
     {
-        // The plaintext is 24 bytes, so the result is 12 + 16 + 24 = 52 bytes, or 72 Base64
+        // The plaintext is 23 bytes, so the result is 12 + 16 + 23 = 51 bytes, or 68 Base64
         // characters. A new random nonce makes each call return a different string.
         var nonce      = new byte[12];
         var tag        = new byte[16];

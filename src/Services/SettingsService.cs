@@ -58,15 +58,12 @@ public class SettingsService
             DateTime ultSinc = data.VersionSync < 2 ? DateTime.MinValue : data.UltimaSincronizacion;
 
             // Migración del dominio antiguo del servidor al actual
-            string av = data.ApiUrl?.Replace("passwords.old-sync.example", "passwords.new-sync.example")
-                                    .Replace("api.old-sync.example", "api.new-sync.example") ?? new SyncSettings().ApiUrl;
-
-            // May be null or blank here; the constructor then assigns a new id and saves.
-            string did = data.DeviceId;
+            string apiUrl = data.ApiUrl?.Replace("passwords.old-sync.example", "passwords.new-sync.example")
+                                        .Replace("api.old-sync.example", "api.new-sync.example") ?? new SyncSettings().ApiUrl;
 
             return new SyncSettings
             {
-                ApiUrl = av,
+                ApiUrl = apiUrl,
                 JwtToken = token,
                 TokenExpira = data.TokenExpira,
                 UltimaSincronizacion = ultSinc,
@@ -75,7 +72,8 @@ public class SettingsService
                 KdfVersionCache = data.KdfVersionCache,
                 SaltMaestraCache = data.SaltMaestraCache,
                 KeyVerifierCache = data.KeyVerifierCache,
-                DeviceId = did,
+                // May be null or blank here; the constructor then assigns a new id and saves.
+                DeviceId = data.DeviceId,
                 UrlColorAmarillo = data.UrlColorAmarillo,
                 VersionDescartada = data.VersionDescartada ?? string.Empty
             };
@@ -118,11 +116,11 @@ public class SettingsService
 
     private static string ProtegerToken(string token)
     {
-        var bytes = System.Text.Encoding.UTF8.GetBytes(token);
+        var bytes = Encoding.UTF8.GetBytes(token);
         // CurrentUser scope: only the same Windows user can unprotect it, so the file cannot be
         // copied to another account with a working token.
-        var protegido = System.Security.Cryptography.ProtectedData.Protect(
-            bytes, null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
+        var protegido = ProtectedData.Protect(
+            bytes, null, DataProtectionScope.CurrentUser);
         return Convert.ToBase64String(protegido);
     }
 
@@ -131,9 +129,9 @@ public class SettingsService
         try
         {
             var protegido = Convert.FromBase64String(base64Protegido);
-            var bytes = System.Security.Cryptography.ProtectedData.Unprotect(
-                protegido, null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
-            return System.Text.Encoding.UTF8.GetString(bytes);
+            var bytes = ProtectedData.Unprotect(
+                protegido, null, DataProtectionScope.CurrentUser);
+            return Encoding.UTF8.GetString(bytes);
         }
         catch { return null; }
     }

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Net.NetworkInformation;
 using System.Reflection;
 using GestorContrasenas.WPF.Data;
 using Microsoft.EntityFrameworkCore;
@@ -206,12 +207,12 @@ public class SyncService
     // -------------------------------------------------------
     private object InfoDispositivo(string email, string contrasena)
     {
-        var nics = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces();
+        var nics = NetworkInterface.GetAllNetworkInterfaces();
         // The first interface that is up and not loopback is used. If none is found, or it is not
         // Wireless80211, the network type is reported as "Ethernet".
         var nic  = nics.FirstOrDefault(n =>
-            n.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up &&
-            n.NetworkInterfaceType != System.Net.NetworkInformation.NetworkInterfaceType.Loopback);
+            n.OperationalStatus == OperationalStatus.Up &&
+            n.NetworkInterfaceType != NetworkInterfaceType.Loopback);
 
         return new
         {
@@ -219,16 +220,16 @@ public class SyncService
             contrasena,
             appArea      = "Gestor de Contraseñas",
             sistemaOp    = "Windows",
-            osVersion    = System.Environment.OSVersion.VersionString,
-            nombreHost   = System.Environment.MachineName,
-            appVersion   = System.Reflection.Assembly.GetExecutingAssembly()
+            osVersion    = Environment.OSVersion.VersionString,
+            nombreHost   = Environment.MachineName,
+            appVersion   = Assembly.GetExecutingAssembly()
                                .GetName().Version?.ToString() ?? "1.0",
-            tipoRed      = nic?.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Wireless80211
+            tipoRed      = nic?.NetworkInterfaceType == NetworkInterfaceType.Wireless80211
                                ? "WiFi" : "Ethernet",
             // Identificador único del dispositivo
             deviceFingerprint = _settingsService.Settings.DeviceId,
             localeIdiomasSoportados = System.Globalization.CultureInfo.CurrentCulture.Name,
-            timeZone = System.TimeZoneInfo.Local.Id,
+            timeZone = TimeZoneInfo.Local.Id,
             esProxy      = false,
             proxyIp      = (string?)null,
             ipReal       = (string?)null,
@@ -641,14 +642,14 @@ public class SyncService
         }
 
         // Sync del aviso de recuperación — server wins si es más reciente
-        if (resp.AvisoRecuperacionVisto is { } serverVal &&
-            (!usuario.AvisoRecuperacionVisto.HasValue || serverVal > usuario.AvisoRecuperacionVisto.Value))
+        if (resp.AvisoRecuperacionVisto is { } vistoServidor &&
+            (!usuario.AvisoRecuperacionVisto.HasValue || vistoServidor > usuario.AvisoRecuperacionVisto.Value))
         {
-            var uSync = await db.Usuarios.FindAsync(usuario.Id);
-            if (uSync != null)
+            var usuarioDb = await db.Usuarios.FindAsync(usuario.Id);
+            if (usuarioDb != null)
             {
-                uSync.AvisoRecuperacionVisto = serverVal;
-                usuario.AvisoRecuperacionVisto = serverVal;
+                usuarioDb.AvisoRecuperacionVisto = vistoServidor;
+                usuario.AvisoRecuperacionVisto = vistoServidor;
             }
         }
 

@@ -17,7 +17,7 @@ public class SyncSettings
     public DateTime  UltimaSincronizacion   { get; set; } = DateTime.MinValue;
 
     /// <summary>
-    /// Fecha de expiración del JwtToken (decodificada localmente sin verificar firma).
+    /// Fecha de expiración del JwtToken (la que devuelve el servidor junto con el token).
     /// Se usa para detectar tokens expirados antes de hacer requests al servidor.
     /// </summary>
     public DateTime  TokenExpira            { get; set; } = DateTime.MinValue;

@@ -21,7 +21,7 @@ namespace GestorContrasenas.WPF.Services
         /// Returns null on any failure (network, 5 s timeout, bad JSON), so callers treat null as
         /// "no update info" rather than an error.
         /// </summary>
-        public static async System.Threading.Tasks.Task<VersionInfo?> ComprobarAsync(string apiBase)
+        public static async Task<VersionInfo?> ComprobarAsync(string apiBase)
         {
             try
             {

@@ -67,7 +67,7 @@ internal static class VaultKeyService
         dbKeyBytes.CopyTo(_sessionKeyBytes, 0);
     }
 
-    // ---- Segundo factor (2FA TOTP) ----
+    // ---- Segundo factor (segunda contraseña) ----
     // Persistimos el segundo factor en un fichero fuera de la bóveda para
     // no tener que inicializar una conexión a SQLCipher solo para leer ese
     // valor.  El fichero se cifra con DPAPI del usuario, por lo que solo es
@@ -112,8 +112,8 @@ internal static class VaultKeyService
             var path = GetFactor2Path(email);
             if (!File.Exists(path)) return null;
             var cifrado = File.ReadAllBytes(path);
-            var des = ProtectedData.Unprotect(cifrado, null, DataProtectionScope.CurrentUser);
-            return Encoding.UTF8.GetString(des);
+            var descifrado = ProtectedData.Unprotect(cifrado, null, DataProtectionScope.CurrentUser);
+            return Encoding.UTF8.GetString(descifrado);
         }
         catch
         {
