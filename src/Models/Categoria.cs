@@ -24,7 +24,7 @@ public class Categoria
     // Navegación
     public Usuario Usuario { get; set; } = null!;
     /// <summary>
-    /// Entries keep CategoriaId optional, so a category can be left with no entries.
+    /// Entries keep CategoriaId optional, so an entry can have no category.
     /// </summary>
     public ICollection<Entrada> Entradas { get; set; } = new List<Entrada>();
 }

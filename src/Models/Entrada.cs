@@ -14,8 +14,8 @@ public class Entrada
     public string Titulo { get; set; } = string.Empty;
     public string ContrasenaCifrada { get; set; } = string.Empty;
     /// <summary>
-    /// One IV for ContrasenaCifrada and, as far as the shown fields go, the other encrypted
-    /// strings.
+    /// IV of the legacy CBC format, shared by the entry's encrypted strings; empty when each value
+    /// carries its own IV or nonce.
     /// </summary>
     public string IV { get; set; } = string.Empty;
     public string? UsuarioCifrado { get; set; }

@@ -11,7 +11,8 @@ public class Usuario
     public string HashMaestra { get; set; } = string.Empty;
     public string SaltMaestra { get; set; } = string.Empty;
     /// <summary>
-    /// Records which key-derivation scheme produced HashMaestra, starting at 1.
+    /// Records which key-derivation scheme derives the master key (1 = PBKDF2, 2 = Argon2id,
+    /// 3 = Argon2id with a second factor).
     /// </summary>
     public int KdfVersion { get; set; } = 1;
     /// <summary>

@@ -116,7 +116,7 @@ public class EncriptacionService
         // Older values with a separately stored IV take this path; without one, the IV is expected
         // in the first 16 bytes of the data.
         if (!string.IsNullOrEmpty(ivBase64))
-            return Descifrar(textoCifradoBase64, ivBase64!);
+            return Descifrar(textoCifradoBase64, ivBase64);
         return Descifrar(textoCifradoBase64);
     }
 

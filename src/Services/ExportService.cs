@@ -172,8 +172,8 @@ public class ExportService
         {
             // A category whose Id exists is skipped whatever its owner or deleted state, so it is
             // never revived or reassigned.
-            var existente = await db.Categorias.AnyAsync(x => x.Id == c.Id);
-            if (existente) continue;
+            var existe = await db.Categorias.AnyAsync(x => x.Id == c.Id);
+            if (existe) continue;
             db.Categorias.Add(new Categoria
             {
                 Id = c.Id,
@@ -252,7 +252,7 @@ public class ExportService
 
     /// <summary>
     /// Builds the plain CSV in memory with this app's own column order. The header matches the
-    /// "basic" branch of DetectarYParsearCsv, which skips notes, folder and favorite on reimport.
+    /// native branch of DetectarYParsearCsv, so notes, folder and favorite come back on reimport.
     /// </summary>
     private async Task<(byte[] csvBytes, int numEntradas)> GenerarCsvMemoriaAsync(Usuario usuario)
     {

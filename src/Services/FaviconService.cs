@@ -129,15 +129,15 @@ public class FaviconService
         _tableEnsured = true;
     }
 
-    public static string ExtraerDominio(string url)
+    public static string? ExtraerDominio(string url)
     {
-        if (string.IsNullOrWhiteSpace(url)) return null!;
+        if (string.IsNullOrWhiteSpace(url)) return null;
         try
         {
             if (!url.Contains("://")) url = "https://" + url;
             var host = new Uri(url).Host;
             return host.StartsWith("www.") ? host[4..] : host;
         }
-        catch { return null!; }
+        catch { return null; }
     }
 }

@@ -12,7 +12,7 @@ public static class PasswordStrengthService
     /// <summary>
     /// ColorHex repeats the Brush color as text, for places that need a string.
     /// </summary>
-    public record Resultado(int Score, string Etiqueta, System.Windows.Media.Brush Brush, string ColorHex);
+    public record Resultado(int Score, string Etiqueta, Brush Brush, string ColorHex);
 
     public static Resultado Evaluar(string? password)
     {
@@ -44,7 +44,7 @@ public static class PasswordStrengthService
     /// <summary>
     /// Color de fondo para un segmento de 1-4 según el score actual.
     /// </summary>
-    public static System.Windows.Media.Brush BrushSegmento(int score, int segmento) =>
+    public static Brush BrushSegmento(int score, int segmento) =>
         score < segmento ? BrushInactivo : score switch
         {
             1 => BrushMuyDebil,
@@ -58,14 +58,14 @@ public static class PasswordStrengthService
     /// Segment colors: a segment is lit when score ≥ its number. For score 2, segments 1–2 are
     /// orange and 3–4 inactive. Score 0 lights nothing.
     /// </summary>
-    public static readonly System.Windows.Media.Brush BrushInactivo =
-        new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x2A, 0x2A, 0x3E));
-    public static readonly System.Windows.Media.Brush BrushMuyDebil =
-        new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xE7, 0x4C, 0x3C));
-    public static readonly System.Windows.Media.Brush BrushMedia =
-        new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xF3, 0x9C, 0x12));
-    public static readonly System.Windows.Media.Brush BrushFuerte =
-        new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x27, 0xAE, 0x60));
-    public static readonly System.Windows.Media.Brush BrushMuyFuerte =
-        new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x1A, 0xBC, 0x9C));
+    public static readonly Brush BrushInactivo =
+        new SolidColorBrush(Color.FromRgb(0x2A, 0x2A, 0x3E));
+    public static readonly Brush BrushMuyDebil =
+        new SolidColorBrush(Color.FromRgb(0xE7, 0x4C, 0x3C));
+    public static readonly Brush BrushMedia =
+        new SolidColorBrush(Color.FromRgb(0xF3, 0x9C, 0x12));
+    public static readonly Brush BrushFuerte =
+        new SolidColorBrush(Color.FromRgb(0x27, 0xAE, 0x60));
+    public static readonly Brush BrushMuyFuerte =
+        new SolidColorBrush(Color.FromRgb(0x1A, 0xBC, 0x9C));
 }

@@ -1,9 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using Ionic.Zip;
-using Microsoft.Data.Sqlite;
-using GestorContrasenas.WPF.Models;
-
 namespace GestorContrasenas.WPF.Services;
 
 /// <summary>
