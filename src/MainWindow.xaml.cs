@@ -228,7 +228,7 @@ public partial class MainWindow : Window
         if (modoW.ShowDialog() != true || modoW.ModoElegido is null)
             return;
 
-        var migracion = new GestorContrasenas.WPF.Services.KdfMigrationService(App.Encriptacion);
+        var migracion = new KdfMigrationService(App.Encriptacion);
         var migracionW = new MigracionWindow(migracion, App.Settings, _usuario.Email,
                                              confirmarW.Contrasena, modoW.Factor2,
                                              modoW.ModoElegido.Value, _usuario.SaltMaestra, _usuario.KdfVersion)
@@ -239,16 +239,16 @@ public partial class MainWindow : Window
 
         if (migracionW.MigracionExitosa)
         {
-            var newKdfVersion = modoW.ModoElegido.Value;
-            _usuario.KdfVersion = newKdfVersion;
-            _vm.KdfVersionActual = newKdfVersion;
+            var nuevaKdfVersion = modoW.ModoElegido.Value;
+            _usuario.KdfVersion = nuevaKdfVersion;
+            _vm.KdfVersionActual = nuevaKdfVersion;
             try
             {
                 using var db = new AppDbContext();
                 var fromDb = db.Usuarios.Find(_usuario.Id);
                 if (fromDb is not null)
                 {
-                    fromDb.KdfVersion = newKdfVersion;
+                    fromDb.KdfVersion = nuevaKdfVersion;
                     db.SaveChanges();
                 }
             }

@@ -1,6 +1,4 @@
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using GestorContrasenas.WPF.Services;
+using GestorContrasenas.WPF.Models;
 
 namespace GestorContrasenas.WPF.ViewModels;
 
@@ -10,7 +8,7 @@ namespace GestorContrasenas.WPF.ViewModels;
 /// </summary>
 public class AuditoriaItem
 {
-    public GestorContrasenas.WPF.Models.Entrada Entrada { get; set; } = null!;
+    public Entrada Entrada { get; set; } = null!;
     public string Titulo { get; set; } = string.Empty;
     public string CategoriaNombre { get; set; } = string.Empty;
     public string Detalle { get; set; } = string.Empty;

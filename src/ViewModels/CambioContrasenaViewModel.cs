@@ -99,13 +99,13 @@ public partial class CambioContrasenaViewModel : ObservableObject
             _encriptacion.InicializarClaveConBytes(masterKey!);
 
             // ── Paso 4: caché de ajustes y segundo factor ──
-            var s = App.Settings.Settings;
-            s.EmailCache = _usuario.Email;
-            s.SaltMaestraCache = salt;
-            s.KdfVersionCache = 1;
-            s.KeyVerifierCache = null;
+            var ajustes = App.Settings.Settings;
+            ajustes.EmailCache = _usuario.Email;
+            ajustes.SaltMaestraCache = salt;
+            ajustes.KdfVersionCache = 1;
+            ajustes.KeyVerifierCache = null;
             // Every re-encrypted entry goes up in step 5, as after a migration.
-            s.UltimaSincronizacion = DateTime.MinValue;
+            ajustes.UltimaSincronizacion = DateTime.MinValue;
             App.Settings.Guardar();
             VaultKeyService.EliminarSegundoFactor(_usuario.Email);
 

@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using GestorContrasenas.WPF.Services;
 using GestorContrasenas.WPF.Models;
 using Microsoft.Win32;
-using System.Threading.Tasks;
 
 namespace GestorContrasenas.WPF.ViewModels;
 
@@ -15,8 +14,8 @@ public partial class ExportViewModel : ObservableObject
     [ObservableProperty] private string mensajeError = string.Empty;
     [ObservableProperty] private string mensajeExito = string.Empty;
 
-    public event System.Action? ImportacionCompletada;
-    public event System.Action? ExportacionCompletada;
+    public event Action? ImportacionCompletada;
+    public event Action? ExportacionCompletada;
 
     public ExportViewModel(Usuario usuario)
     {
@@ -44,7 +43,7 @@ public partial class ExportViewModel : ObservableObject
         {
             Title    = "Guardar copia de seguridad",
             Filter   = "Vault cifrado (*.vault)|*.vault",
-            FileName = $"backup_{System.DateTime.Now:yyyyMMdd_HHmmss}.vault",
+            FileName = $"backup_{DateTime.Now:yyyyMMdd_HHmmss}.vault",
             DefaultExt = ".vault"
         };
         if (dlg.ShowDialog() != true) return;
@@ -60,7 +59,7 @@ public partial class ExportViewModel : ObservableObject
             MensajeExito = "✔ " + await _exportService.ExportarAsync(_usuario, dlg.FileName, contrasena) + "  El diálogo se cerrará en un momento.";
             ExportacionCompletada?.Invoke();
         }
-        catch (System.Exception ex) { MensajeError = "Error al exportar: " + ex.Message; }
+        catch (Exception ex) { MensajeError = "Error al exportar: " + ex.Message; }
         finally { Procesando = false; }
     }
 
@@ -80,19 +79,19 @@ public partial class ExportViewModel : ObservableObject
         Procesando = true;
         try
         {
-            var (ok, msg, n) = await _exportService.ImportarAsync(_usuario, dlg.FileName, contrasena);
+            var (ok, msg, importadas) = await _exportService.ImportarAsync(_usuario, dlg.FileName, contrasena);
             if (ok)
             {
                 MensajeExito = "✔ " + msg;
                 // The refresh event fires only when at least one entry was added; a successful
                 // import with a count of zero leaves the listeners alone, and a failed result
                 // reports the service message as an error instead of throwing.
-                if (n > 0) ImportacionCompletada?.Invoke();
+                if (importadas > 0) ImportacionCompletada?.Invoke();
             }
             else
                 MensajeError = "✖ " + msg;
         }
-        catch (System.Exception ex) { MensajeError = "Error al importar: " + ex.Message; }
+        catch (Exception ex) { MensajeError = "Error al importar: " + ex.Message; }
         finally { Procesando = false; }
     }
 
@@ -121,7 +120,7 @@ public partial class ExportViewModel : ObservableObject
         {
             Title      = "Exportar contraseñas como CSV",
             Filter     = "Archivo CSV (*.csv)|*.csv",
-            FileName   = $"contrasenas_{System.DateTime.Now:yyyyMMdd_HHmmss}.csv",
+            FileName   = $"contrasenas_{DateTime.Now:yyyyMMdd_HHmmss}.csv",
             DefaultExt = ".csv"
         };
         if (dlg.ShowDialog() != true) return;
@@ -132,7 +131,7 @@ public partial class ExportViewModel : ObservableObject
             MensajeExito = "✔ " + await _exportService.ExportarCsvAsync(_usuario, dlg.FileName);
             ExportacionCompletada?.Invoke();
         }
-        catch (System.Exception ex) { MensajeError = "Error al exportar: " + ex.Message; }
+        catch (Exception ex) { MensajeError = "Error al exportar: " + ex.Message; }
         finally { Procesando = false; }
     }
 
@@ -146,7 +145,7 @@ public partial class ExportViewModel : ObservableObject
         {
             Title      = "Exportar contraseñas como ZIP cifrado",
             Filter     = "Archivo ZIP (*.zip)|*.zip",
-            FileName   = $"contrasenas_{System.DateTime.Now:yyyyMMdd_HHmmss}.zip",
+            FileName   = $"contrasenas_{DateTime.Now:yyyyMMdd_HHmmss}.zip",
             DefaultExt = ".zip"
         };
         if (dlg.ShowDialog() != true) return;
@@ -158,7 +157,7 @@ public partial class ExportViewModel : ObservableObject
             // ExportacionCompletada, so the dialog stays open after success.
             MensajeExito = "✔ " + await _exportService.ExportarCsvEnZipAsync(_usuario, dlg.FileName, contrasena);
         }
-        catch (System.Exception ex) { MensajeError = "Error al exportar ZIP: " + ex.Message; }
+        catch (Exception ex) { MensajeError = "Error al exportar ZIP: " + ex.Message; }
         finally { Procesando = false; }
     }
 
@@ -172,7 +171,7 @@ public partial class ExportViewModel : ObservableObject
         {
             Title      = "Exportar contraseñas como 7z cifrado",
             Filter     = "Archivo 7z (*.7z)|*.7z",
-            FileName   = $"contrasenas_{System.DateTime.Now:yyyyMMdd_HHmmss}.7z",
+            FileName   = $"contrasenas_{DateTime.Now:yyyyMMdd_HHmmss}.7z",
             DefaultExt = ".7z"
         };
         if (dlg.ShowDialog() != true) return;
@@ -182,7 +181,7 @@ public partial class ExportViewModel : ObservableObject
         {
             MensajeExito = "✔ " + await _exportService.ExportarCsvEn7zAsync(_usuario, dlg.FileName, contrasena);
         }
-        catch (System.Exception ex) { MensajeError = "Error al exportar 7z: " + ex.Message; }
+        catch (Exception ex) { MensajeError = "Error al exportar 7z: " + ex.Message; }
         finally { Procesando = false; }
     }
 
@@ -202,16 +201,16 @@ public partial class ExportViewModel : ObservableObject
         Procesando = true;
         try
         {
-            var (ok, msg, n) = await _exportService.ImportarCsvAsync(_usuario, dlg.FileName);
+            var (ok, msg, importadas) = await _exportService.ImportarCsvAsync(_usuario, dlg.FileName);
             if (ok)
             {
                 MensajeExito = "✔ " + msg;
-                if (n > 0) ImportacionCompletada?.Invoke();
+                if (importadas > 0) ImportacionCompletada?.Invoke();
             }
             else
                 MensajeError = "✖ " + msg;
         }
-        catch (System.Exception ex) { MensajeError = "Error al importar: " + ex.Message; }
+        catch (Exception ex) { MensajeError = "Error al importar: " + ex.Message; }
         finally { Procesando = false; }
     }
 
@@ -219,26 +218,26 @@ public partial class ExportViewModel : ObservableObject
     /// Importa usando el mapeo de columnas elegido por el usuario.
     /// </summary>
     public async Task ImportarCsvConMapeoAsync(
-        string[] lineas, Services.CsvMapeo mapeo)
+        string[] lineas, CsvMapeo mapeo)
     {
         MensajeError = string.Empty;
         MensajeExito = string.Empty;
         Procesando   = true;
         try
         {
-            var (ok, msg, n) = await _exportService.ImportarCsvConMapeoAsync(
+            var (ok, msg, importadas) = await _exportService.ImportarCsvConMapeoAsync(
                 _usuario, lineas, mapeo);
             if (ok)
             {
                 MensajeExito = "✔ " + msg;
                 // As with vault import, listeners are notified only when rows were actually
                 // imported.
-                if (n > 0) ImportacionCompletada?.Invoke();
+                if (importadas > 0) ImportacionCompletada?.Invoke();
             }
             else
                 MensajeError = "✖ " + msg;
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         { MensajeError = "Error al importar: " + ex.Message; }
         finally
         { Procesando = false; }

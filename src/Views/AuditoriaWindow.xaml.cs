@@ -7,13 +7,9 @@ namespace GestorContrasenas.WPF.Views;
 public partial class AuditoriaWindow : Window
 {
     private readonly AuditoriaViewModel _vm;
-    private readonly Usuario _usuario;
-    private readonly MainViewModel _mainVm;
 
     public AuditoriaWindow(Usuario usuario, MainViewModel mainVm)
     {
-        _usuario = usuario;
-        _mainVm = mainVm;
         InitializeComponent();
         _vm = new AuditoriaViewModel(usuario, App.Encriptacion);
         DataContext = _vm;

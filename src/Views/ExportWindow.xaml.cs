@@ -134,11 +134,11 @@ public partial class ExportWindow : Window
 
         // Reads headers and all rows up front; the row count is shown in the mapping dialog and
         // the same rows are imported, so the file is not read again.
-        var (headers, filasEj, error) = Services.ExportService.LeerCabeceras(dialog.FileName);
+        var (headers, lineas, error) = Services.ExportService.LeerCabeceras(dialog.FileName);
         if (!string.IsNullOrEmpty(error)) { _vm.MostrarError(error); return; }
 
         var autoDetectado = Services.ExportService.DetectarMapeo(headers);
-        var ventana = new ImportarCsvMapeoWindow(headers, filasEj.Length, autoDetectado)
+        var ventana = new ImportarCsvMapeoWindow(headers, lineas.Length, autoDetectado)
         {
             Owner = this,
         };
@@ -146,6 +146,6 @@ public partial class ExportWindow : Window
         // Both a true result and a non-null mapping are required; either missing aborts without
         // importing.
         if (ventana.ShowDialog() != true || ventana.Resultado == null) return;
-        await _vm.ImportarCsvConMapeoAsync(filasEj, ventana.Resultado);
+        await _vm.ImportarCsvConMapeoAsync(lineas, ventana.Resultado);
     }
 }

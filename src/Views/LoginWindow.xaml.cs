@@ -161,11 +161,11 @@ public partial class LoginWindow : Window
     {
         // Queued at Background priority so the dialog opens after the current work on the UI
         // thread is done.
-        System.Windows.Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
+        Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
         {
             // Owner comes from the first loaded MainWindow; if none exists, Owner is null and the
             // dialog has no parent.
-            var mainWindow = System.Windows.Application.Current.Windows
+            var mainWindow = Application.Current.Windows
                 .OfType<MainWindow>()
                 .FirstOrDefault(w => w.IsLoaded);
 

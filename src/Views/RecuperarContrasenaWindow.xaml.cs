@@ -150,14 +150,14 @@ public partial class RecuperarContrasenaWindow : Window
 
             // ── Paso 8: generar nuevo código de emergencia ────────────────
             string nuevoCodigo = EncriptacionService.GenerarCodigoEmergencia();
-            string nuevoSalt   = EncriptacionService.GenerarSalt();
-            string nuevoBlob   = App.Encriptacion.CifrarClaveParaRecuperacion(nuevoCodigo, nuevoSalt);
+            string nuevoSaltRec = EncriptacionService.GenerarSalt();
+            string nuevoBlob   = App.Encriptacion.CifrarClaveParaRecuperacion(nuevoCodigo, nuevoSaltRec);
             // Dashes are stripped before hashing, so the stored hash matches the code without
             // separators.
-            string nuevoHash   = EncriptacionService.HashContrasena(nuevoCodigo.Replace("-", ""));
+            string nuevoHashRec = EncriptacionService.HashContrasena(nuevoCodigo.Replace("-", ""));
             // Until the server takes the new hash and blob, the old code stays the valid one.
             if (!await App.Sync.ActualizarContrasenaAsync(
-                    usuario.HashMaestra, usuario.SaltMaestra, nuevoHash, nuevoBlob, nuevoSalt))
+                    usuario.HashMaestra, usuario.SaltMaestra, nuevoHashRec, nuevoBlob, nuevoSaltRec))
             {
                 MostrarError("No se pudo actualizar la contraseña en el servidor. Comprueba la conexión e inténtalo de nuevo.");
                 return;

@@ -41,7 +41,7 @@ public partial class VerificarFactorWindow : Window
         {
             // Key derivation runs on a worker thread so the window stays responsive while the
             // progress bar shows.
-            var valido = await System.Threading.Tasks.Task.Run(() =>
+            var valido = await Task.Run(() =>
             {
                 var masterKey = KdfService.DerivarMasterKey(_contrasena, factor2, _saltBase64, 3);
                 var dataKey = KdfService.DerivarDataKey(masterKey);
