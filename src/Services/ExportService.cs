@@ -82,12 +82,12 @@ public class ExportService
         var clave = DerivarClave(contrasena, salt);
         // GCM output is the same length as the input, so the ciphertext buffer matches the
         // plaintext length exactly.
-        var ct = new byte[jsonBytes.Length];
+        var cifrado = new byte[jsonBytes.Length];
 
         // The 16-byte tag size must match the tag buffer above and the size passed to AesGcm in
         // ImportarAsync.
         using var aes = new AesGcm(clave, 16);
-        aes.Encrypt(nonce, jsonBytes, ct, tag);
+        aes.Encrypt(nonce, jsonBytes, cifrado, tag);
 
         var vault = new VaultFile
         {
@@ -96,7 +96,7 @@ public class ExportService
             Salt = Convert.ToBase64String(salt),
             Nonce = Convert.ToBase64String(nonce),
             Tag = Convert.ToBase64String(tag),
-            Datos = Convert.ToBase64String(ct)
+            Datos = Convert.ToBase64String(cifrado)
         };
 
         // Salt, nonce, tag and ciphertext are stored in Base64 beside the email and date. The

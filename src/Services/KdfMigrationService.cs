@@ -88,11 +88,11 @@ public class KdfMigrationService
             try
             {
                 using var dbHash = new AppDbContext();
-                var u = await dbHash.Usuarios.FirstOrDefaultAsync(ct);
+                var usuario = await dbHash.Usuarios.FirstOrDefaultAsync(ct);
                 // HashMaestra ya existe desde el primer login → usar el existente.
                 // Si es null (no debería pasar tras login normal), calcular via BCrypt
                 // para que el servidor pueda verificarlo igual que un hash de login.
-                hashContrasenaNueva = u?.HashMaestra
+                hashContrasenaNueva = usuario?.HashMaestra
                     ?? EncriptacionService.HashContrasena(contrasena);
             }
             catch

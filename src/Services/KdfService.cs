@@ -95,7 +95,7 @@ public static class KdfService
 
     // ── Derivar dbKey y dataKey con HKDF-SHA256 ───────────────────────────────
 
-    /// <returns>32 bytes para SQLCipher porque Base64 sería innecesario en este contexto</returns>
+    /// <returns>32 bytes, la clave de SQLCipher</returns>
     public static byte[] DerivarDbKey(byte[] masterKey) =>
         HKDF.DeriveKey(
             HashAlgorithmName.SHA256,
